@@ -5,7 +5,6 @@ using PseudorandomForRhino.PseudorandomAPI;
 using System;
 using PseudorandomForRhino.SingletonServices;
 using System.Threading.Tasks;
-using Rhino.Geometry;
 using Rhino.Display;
 using Rhino.Input;
 using System.Diagnostics.Eventing.Reader;

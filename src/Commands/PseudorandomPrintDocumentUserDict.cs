@@ -5,7 +5,6 @@ using PseudorandomForRhino;
 using PseudorandomForRhino.PseudorandomAPI;
 using System;
 using PseudorandomForRhino.SingletonServices;
-using Rhino.Geometry;
 using Rhino.Display;
 using Rhino.Input;
 using System.Diagnostics.Eventing.Reader;

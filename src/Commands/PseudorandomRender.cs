@@ -2,7 +2,6 @@ using Rhino;
 using Rhino.UI;
 using Rhino.Render;
 using Rhino.Commands;
-using Rhino.Geometry;
 using PseudorandomForRhino.RenderRequests;
 using PseudorandomForRhino.SingletonServices;
 

@@ -13,6 +13,7 @@ namespace PseudorandomForRhino.PseudorandomAPI
         starting,
         processing,
         succeeded,
+        canceling,
         canceled,
         failed
     }

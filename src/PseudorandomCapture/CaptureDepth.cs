@@ -1,7 +1,6 @@
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;
-using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using System.Drawing;

@@ -4,7 +4,6 @@ using System.Drawing;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
-using Rhino.UI.Gumball;
 
 namespace PseudorandomForRhino.PseudorandomCapture
 {

@@ -1,7 +1,6 @@
 using PseudorandomForRhino.PseudorandomAPI;
 using PseudorandomForRhino.SingletonServices;
 using Rhino;
-using Rhino.Geometry;
 using Rhino.UI;
 using System;
 using System.Diagnostics;

@@ -1,6 +1,5 @@
 using Rhino.Collections;
 using Rhino;
-using Rhino.Runtime;
 using System;
 using System.Reflection;
 

@@ -1,6 +1,5 @@
 using PseudorandomForRhino.PseudorandomAPI;
 using PseudorandomForRhino.SingletonServices;
-using PseudorandomForRhino.Views.Helpers;
 using Rhino;
 using Rhino.UI;
 using System.ComponentModel;

@@ -1,6 +1,5 @@
 using PseudorandomForRhino.SingletonServices;
 using PseudorandomForRhino.PseudorandomAPI;
-using PseudorandomForRhino.Views.Helpers;
 using Rhino.UI;
 using System;
 using System.Windows;
