@@ -12,7 +12,7 @@ namespace PseudorandomForRhino
         /// Read once by the static field initializers below, so changing it at run time does not
         /// switch the URLs already chosen; set it before this class is first touched.
         /// </summary>
-        public static bool isProd = true;
+        public static bool isProd = System.Environment.GetEnvironmentVariable("PSEUDORANDOM_API") != "local";
         /// <summary>
         /// Each URL is picked from the production or local set; the dev set is never chosen here.
         /// </summary>

@@ -86,6 +86,7 @@ namespace PseudorandomForRhino.SingletonServices
             // Field initializers, including the MinMax tables, run before this body, so the
             // setters called from ReinitializeValues can read them.
             ReinitializeValues();
+            _ = FetchAndSetDefaultsFromServer();
         }
 
         #endregion
