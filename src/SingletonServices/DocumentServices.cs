@@ -74,10 +74,10 @@ namespace PseudorandomForRhino.SingletonServices
         {
             UpdateOriginId();
 
-            PredictionKickoffSettings.Instance.ReinitializeValues();
             // If applying a value throws, the flag stays false and later edits are no longer
             // stored.
             doListenForPredictionKickoffUpdates = false;
+            PredictionKickoffSettings.Instance.ReinitializeValues();
             ApplySettingsFromDictionary();
             doListenForPredictionKickoffUpdates = true;
         }
