@@ -26,6 +26,7 @@ namespace PseudorandomForRhino.Tests
 
         private readonly TypedLines input = new TypedLines();
         private readonly StringWriter output = new StringWriter();
+        private readonly string configFolder = Path.Combine(Path.GetTempPath(), "pseudorandom-tests-" + Guid.NewGuid());
         public RenderServer Server { get; }
         public Host Host { get; }
         public RhinoDoc FirstDocument { get; }
@@ -34,7 +35,7 @@ namespace PseudorandomForRhino.Tests
         public PluginFixture()
         {
             Environment.SetEnvironmentVariable("PSEUDORANDOM_API", "local");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "pseudorandom-tests-" + Guid.NewGuid()));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configFolder);
             Server = new RenderServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service-data.json"));
             Server.Start();
 
@@ -90,7 +91,12 @@ namespace PseudorandomForRhino.Tests
             return Output.Substring(mark);
         }
 
-        public void Dispose() => Server.Dispose();
+        public void Dispose()
+        {
+            Server.Dispose();
+            if (Directory.Exists(configFolder))
+                Directory.Delete(configFolder, true);
+        }
 
         private class TypedLines : TextReader
         {

@@ -28,7 +28,7 @@ namespace Rhino.Display
         public Guid Id { get; }
         public string EnglishName { get; }
 
-        public static DisplayModeDescription[] GetDisplayModes()
+        private static DisplayModeDescription[] GetDisplayModes()
         {
             lock (modes) return modes.ToArray();
         }

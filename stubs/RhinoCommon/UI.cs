@@ -14,7 +14,6 @@ namespace Rhino.UI
     {
         internal class Registration
         {
-            public PlugIn PlugIn;
             public Type Type;
             public string Caption;
             public Icon Icon;
@@ -24,7 +23,7 @@ namespace Rhino.UI
         private static readonly HashSet<Guid> open = new HashSet<Guid>();
 
         public static void RegisterPanel(PlugIn plugin, Type type, string caption, Icon icon) =>
-            Registered.Add(new Registration { PlugIn = plugin, Type = type, Caption = caption, Icon = icon });
+            Registered.Add(new Registration { Type = type, Caption = caption, Icon = icon });
 
         public static bool IsPanelVisible(Guid panelId) => open.Contains(panelId);
 
