@@ -21,6 +21,8 @@ namespace RenderService
         private readonly JsonObject defaultRenderSettings;
         private readonly Dictionary<string, string> sessionOwners = new Dictionary<string, string>();
         private readonly Dictionary<string, DateTime> jobCreated = new Dictionary<string, DateTime>();
+        /// <summary>What the request did, for the console line; set while handling it.</summary>
+        private string note;
 
         /// <summary>Every job the service holds, stored ones and those the plug-in started.</summary>
         public List<JsonObject> Jobs { get; }
@@ -68,16 +70,19 @@ namespace RenderService
 
             int status;
             JsonObject reply;
-            try
+            lock (Jobs)
             {
-                lock (Jobs)
+                note = "";
+                try
+                {
                     (status, reply) = Handle(context.Request);
+                }
+                catch (Exception e)
+                {
+                    (status, reply) = Fail(400, "Bad request: " + e.Message);
+                }
+                Console.WriteLine($"[service] {context.Request.HttpMethod} {context.Request.Url.AbsolutePath} -> {status} {note}");
             }
-            catch (Exception e)
-            {
-                (status, reply) = Fail(400, "Bad request: " + e.Message);
-            }
-            Console.WriteLine($"[service] {context.Request.HttpMethod} {context.Request.Url.AbsolutePath} -> {status}");
 
             byte[] body = Encoding.UTF8.GetBytes(reply.ToJsonString());
             context.Response.StatusCode = status;
@@ -120,6 +125,7 @@ namespace RenderService
             {
                 string sessionId = $"session_{((string)user["name"]).Split(' ')[0].ToLowerInvariant()}-{sessionOwners.Count + 1}";
                 sessionOwners[sessionId] = userId;
+                note = "new session " + sessionId;
                 return Ok(new JsonObject { ["sessionId"] = sessionId });
             }
 
@@ -134,6 +140,7 @@ namespace RenderService
                 if (job == null)
                     return Fail(404, $"Prediction job {jobId} was not found.");
                 Advance(job);
+                note = (string)job["status"];
                 return Ok(job.DeepClone());
             }
 
@@ -182,6 +189,7 @@ namespace RenderService
                 ["ExpectedImageHeight"] = height,
             });
             jobCreated[jobId] = DateTime.UtcNow;
+            note = $"job {jobId} in {sessionId}, {subtype} x{expectedCount} at {width}x{height}, prompts {outgoing["mapSemanticStr"]}";
             return Ok(new JsonObject { ["jobId"] = jobId });
         }
 
@@ -224,6 +232,10 @@ namespace RenderService
 
         private static (int, JsonObject) Ok(JsonNode data) => (200, new JsonObject { ["success"] = true, ["data"] = data });
 
-        private static (int, JsonObject) Fail(int status, string error) => (status, new JsonObject { ["success"] = false, ["error"] = error });
+        private (int, JsonObject) Fail(int status, string error)
+        {
+            note = error;
+            return (status, new JsonObject { ["success"] = false, ["error"] = error });
+        }
     }
 }
