@@ -107,7 +107,7 @@ namespace RhinoHost
         }
 
         /// <summary>
-        /// Walks the base types by name, so that no other type of the plug-in is loaded in full.
+        /// Walks the base types, so that no other type of the plug-in is loaded in full.
         /// </summary>
         private static bool DerivesFrom(Type type, Type baseType)
         {
