@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Threading;
 using PseudorandomForRhino;
 using PseudorandomForRhino.SingletonServices;
@@ -25,7 +26,7 @@ namespace PseudorandomForRhino.Tests
         public const string SecondToken = "second-token-51be02";
 
         private readonly TypedLines input = new TypedLines();
-        private readonly StringWriter output = new StringWriter();
+        private readonly LockedWriter output = new LockedWriter();
         private readonly string configFolder = Path.Combine(Path.GetTempPath(), "pseudorandom-tests-" + Guid.NewGuid());
         public RenderServer Server { get; }
         public Host Host { get; }
@@ -96,6 +97,17 @@ namespace PseudorandomForRhino.Tests
             Server.Dispose();
             if (Directory.Exists(configFolder))
                 Directory.Delete(configFolder, true);
+        }
+
+        /// <summary>Printed text, read by the tests while the plug-in's background work writes.</summary>
+        private class LockedWriter : TextWriter
+        {
+            private readonly StringBuilder text = new StringBuilder();
+            public override Encoding Encoding => Encoding.UTF8;
+            public override void Write(char value) { lock (text) text.Append(value); }
+            public override void Write(string value) { lock (text) text.Append(value); }
+            public override void Write(char[] buffer, int index, int count) { lock (text) text.Append(buffer, index, count); }
+            public override string ToString() { lock (text) return text.ToString(); }
         }
 
         private class TypedLines : TextReader
