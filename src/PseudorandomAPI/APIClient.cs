@@ -69,23 +69,25 @@ namespace PseudorandomForRhino.PseudorandomAPI
                         throw new NotImplementedException($"The method {method} is not supported");
                 }
 
-                // Parsing and the callback run on the UI thread. Exceptions thrown inside this
-                // lambda are not caught by the try block around it.
-                RhinoApp.InvokeOnUiThread(() =>
+                // Parsing runs here, so its errors reach the catch blocks below; only the callback
+                // runs on the UI thread, with a copy of the data that outlives the document.
+                using (JsonDocument doc = System.Text.Json.JsonDocument.Parse(response))
                 {
-                    // Ensure the callback is only invoked once
-                    if (isCallbackInvoked) return;
-
-                    JsonDocument doc = System.Text.Json.JsonDocument.Parse(response);
-
                     // GetBoolean throws if "success" is present but is not a JSON boolean.
                     if (doc.RootElement.TryGetProperty("success", out JsonElement success) && success.GetBoolean())
                     {
                         if (doc.RootElement.TryGetProperty("data", out JsonElement data))
                         {
-                            // Mark the callback as invoked
-                            isCallbackInvoked = true;
-                            callback?.Invoke(data);
+                            JsonElement dataCopy = data.Clone();
+                            RhinoApp.InvokeOnUiThread(() =>
+                            {
+                                // Ensure the callback is only invoked once
+                                if (isCallbackInvoked) return;
+
+                                // Mark the callback as invoked
+                                isCallbackInvoked = true;
+                                callback?.Invoke(dataCopy);
+                            });
                         }
                         else
                         {
@@ -100,7 +102,7 @@ namespace PseudorandomForRhino.PseudorandomAPI
                     {
                         throw new ApiException("The API replied with an unexpected response.", HttpStatusCode.BadRequest);
                     }
-                });
+                }
 
             }
 
