@@ -118,7 +118,9 @@ namespace PseudorandomForRhino.Tests
             PredictionOutgoingBase Read(string outgoing) =>
                 PredictionJob.FromJsonElement(JsonDocument.Parse($"{{\"jobId\":\"a-b\",\"PredictionOutgoing\":{outgoing}}}").RootElement).PredictionOutgoing;
 
-            Assert.IsType<SemanticPredictionOutgoingSingleseed>(Read("{\"type\":\"Semantic\",\"subtype\":\"SingleSeed\",\"seed\":7}"));
+            PredictionOutgoingBase singleseed = Read("{\"type\":\"Semantic\",\"subtype\":\"SingleSeed\",\"seed\":7}");
+            Assert.IsType<SemanticPredictionOutgoingSingleseed>(singleseed);
+            Assert.Equal(7, (int)JsonNode.Parse(singleseed.ToJSON())["seed"]);
             Assert.Equal(3, ((SemanticPredictionOutgoingMultiseed)Read("{\"type\":\"semantic\",\"subtype\":\"multiseed\",\"numSeedVariations\":3}")).NumSeedVariations);
             Assert.IsType<RefinementPredictionOutgoing>(Read("{\"type\":\"refinement\"}"));
             Assert.Throws<InvalidOperationException>(() => Read("{\"type\":\"semantic\",\"subtype\":\"tripleseed\"}"));

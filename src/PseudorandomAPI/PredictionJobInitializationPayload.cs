@@ -70,8 +70,7 @@ namespace PseudorandomForRhino.PseudorandomAPI
 
             object predictionOut = null;
 
-            // The base ToJSON always throws and the subclass ToJSON methods hide it rather than
-            // override it, so each case casts to the concrete type before calling ToJSON.
+            // Each case round-trips the request through its concrete type under these options.
             switch (PredictionOutgoing)
             {
                 case SemanticPredictionOutgoing semanticOut:

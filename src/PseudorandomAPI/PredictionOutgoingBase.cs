@@ -111,10 +111,10 @@ namespace PseudorandomForRhino.PseudorandomAPI
             SetMapSemanticStr(mapSemanticList);
         }
 
-        public string ToJSON()
+        public virtual string ToJSON()
         {
-            // Callers must use a subclass ToJSON through a variable of the subclass type. A
-            // base-typed reference always lands here.
+            // Each subclass overrides this, so a base-typed reference serializes its request; only
+            // a plain base object, which has no request type, lands here.
             throw new InvalidOperationException("ToJSON: This method should never be called.");
         }
     }

@@ -79,7 +79,7 @@ namespace PseudorandomForRhino.PseudorandomAPI
         /// Names are camel-cased, but the JsonPropertyName attributes set the wire names for the
         /// properties that carry them.
         /// </summary>
-        public string ToJSON()
+        public override string ToJSON()
         {
             JsonSerializerOptions options = new()
             {

@@ -30,11 +30,7 @@ namespace PseudorandomForRhino.PseudorandomAPI
         }
 
 
-        /// <summary>
-        /// This method hides the base ToJSON rather than overriding it, so it only runs when called
-        /// through this type.
-        /// </summary>
-        public string ToJSON()
+        public override string ToJSON()
         {
             var serializerOptions = new JsonSerializerOptions
             {

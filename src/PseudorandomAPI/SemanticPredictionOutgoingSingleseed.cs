@@ -29,11 +29,7 @@ namespace PseudorandomForRhino.PseudorandomAPI
             Seed = -1;
         }
 
-        /// <summary>
-        /// This method hides the base ToJSON rather than overriding it, so it only runs through a
-        /// reference of this type.
-        /// </summary>
-        public string ToJSON()
+        public override string ToJSON()
         {
             var serializerOptions = new JsonSerializerOptions
             {
