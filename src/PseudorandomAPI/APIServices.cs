@@ -1,5 +1,6 @@
 using PseudorandomForRhino.SingletonServices;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -329,9 +330,9 @@ namespace PseudorandomForRhino.PseudorandomAPI
                             {
                                 throw new InvalidOperationException("The API returned an empty date.");
                             }
-                            // DateTime.TryParse uses the current culture. The parsed value is then
-                            // labelled UTC without any conversion, so it must already be UTC.
-                            if (DateTime.TryParse(dateString, out DateTime parsedDate))
+                            // DateTime.TryParse uses the current culture. A zone marker is converted
+                            // to UTC, and a time without one is taken as UTC.
+                            if (DateTime.TryParse(dateString, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime parsedDate))
                             {
                                 parsedDate = DateTime.SpecifyKind(parsedDate, DateTimeKind.Utc);
                                 onSuccess?.Invoke(parsedDate);
