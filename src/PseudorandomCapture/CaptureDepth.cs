@@ -30,10 +30,13 @@ namespace PseudorandomForRhino.PseudorandomCapture
 
                 // The z-buffer is grabbed between ViewSetup and ViewTeardown, so it reflects the
                 // view as set up for capture.
-                ZBufferCapture grabZBuffer = new ZBufferCapture(view.ActiveViewport);
-                grabZBuffer.SetDisplayMode(displayMode.Id);
+                Bitmap depthMapSmall;
+                using (ZBufferCapture grabZBuffer = new ZBufferCapture(view.ActiveViewport))
+                {
+                    grabZBuffer.SetDisplayMode(displayMode.Id);
 
-                Bitmap depthMapSmall = grabZBuffer.GrayscaleDib();
+                    depthMapSmall = grabZBuffer.GrayscaleDib();
+                }
 
 
                 ViewTeardown(view);

@@ -67,6 +67,7 @@ namespace PseudorandomForRhino.PseudorandomCapture
                 }
                 catch (Exception e)
                 {
+                    GeneralTeardown(doc, view, temporaryDisplayModeId);
                     // Any failure, including the null-bitmap case above, is rewrapped with only
                     // its message, so the inner stack trace is lost.
                     throw new PseudorandomCaptureException("Could not capture semantic map: " + e.Message);

@@ -108,13 +108,16 @@ namespace Rhino.Display
         }
     }
 
-    public class ZBufferCapture
+    public class ZBufferCapture : IDisposable
     {
         private readonly RhinoViewport viewport;
 
         public ZBufferCapture(RhinoViewport viewport) { this.viewport = viewport; }
 
         public void SetDisplayMode(Guid modeId) { }
+
+        /// <summary>The stand-in holds no native buffer to free.</summary>
+        public void Dispose() { }
 
         /// <summary>Near objects light, far ones dark, the background black.</summary>
         public Bitmap GrayscaleDib()
