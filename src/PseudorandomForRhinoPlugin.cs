@@ -31,20 +31,20 @@ namespace PseudorandomForRhino
             var assembly = Assembly.GetExecutingAssembly();
             // The resource name must match the project's default namespace plus folder path, or
             // the stream is null and creating the icon fails.
-            var stream = assembly.GetManifestResourceStream("PseudorandomForRhino.EmbeddedResources.48px.ico");
-
             // Create the icon from the stream
-            Icon icon = new Icon(stream);
+            Icon icon;
+            using (var stream = assembly.GetManifestResourceStream("PseudorandomForRhino.EmbeddedResources.48px.ico"))
+                icon = new Icon(stream);
             // Panels are registered during load so Rhino can show them as soon as the plug-in is
             // ready.
             Panels.RegisterPanel(this, typeof(RenderPanel), "Pseudo Render", icon);
 
 
             // Retrieve the embedded resource stream
-            var statusPanelStream = assembly.GetManifestResourceStream("PseudorandomForRhino.EmbeddedResources.48px.ico");
-
             // Create the icon from the stream
-            Icon statusPanelIcon = new Icon(statusPanelStream);
+            Icon statusPanelIcon;
+            using (var statusPanelStream = assembly.GetManifestResourceStream("PseudorandomForRhino.EmbeddedResources.48px.ico"))
+                statusPanelIcon = new Icon(statusPanelStream);
             Panels.RegisterPanel(this, typeof(StatusPanel), "Pseudo Status", statusPanelIcon);
 
             // Initialize Things here
