@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Text.Json.Nodes;
 using Rhino;
 using Rhino.Commands;
@@ -61,6 +62,24 @@ namespace PseudorandomForRhino.Tests
 
             plugin.WaitUntil(() => PredictionJobServices.Instance.GetAllJobs()
                 .Any(j => j.JobId == jobId && j.Status == Status.succeeded && j.RenderIds?.Length == 4), "the job to succeed");
+        }
+
+        [Fact]
+        public void ClearingTheSessionDropsItsJobsWhileTheyAreMonitored()
+        {
+            plugin.LogIn(PluginFixture.SampleToken, "user_sam");
+            plugin.Run("Open " + PluginFixture.ScenePath);
+            int mark = plugin.Output.Length;
+            plugin.Run("PseudorandomRender");
+            string printed = plugin.WaitFor("Render job initiated as: ", mark);
+            string jobId = printed.Substring(printed.IndexOf("initiated as: ") + 14, 36);
+            plugin.WaitUntil(() => PredictionJobServices.Instance.GetAllJobs().Any(j => j.JobId == jobId), "the job to be listed");
+
+            RenderSessionServices.Instance.ClearRenderSession();
+            // The monitor's next poll finds the job succeeded; it must not list it again.
+            plugin.WaitUntil(() => { lock (plugin.Server.Jobs) return (string)plugin.Server.Jobs.Single(j => (string)j["jobId"] == jobId)["status"] == "succeeded"; }, "the next poll");
+            Thread.Sleep(500);
+            Assert.DoesNotContain(PredictionJobServices.Instance.GetAllJobs(), j => j.JobId == jobId);
         }
 
         [Fact]

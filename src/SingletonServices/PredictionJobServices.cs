@@ -15,7 +15,7 @@ namespace PseudorandomForRhino.SingletonServices
         /// <summary>
         /// The dictionary is keyed by job id, so adding a job with an existing id overwrites it.
         /// </summary>
-        private Dictionary<string, PredictionJob> PredictionJobs;
+        private readonly Dictionary<string, PredictionJob> PredictionJobs = new Dictionary<string, PredictionJob>();
 
         public event Action<PredictionJob> JobAdded;
         public event Action<PredictionJob> JobUpdated;
@@ -40,7 +40,8 @@ namespace PseudorandomForRhino.SingletonServices
             JobAdded?.Invoke(job);
 
             // Start monitoring the job status in the background
-            MonitorJobStatus(job);
+            MonitorJobStatus(job).ContinueWith(t => RhinoApp.WriteLine($"Pseudorandom - Stopped monitoring render job {job.JobId}: {t.Exception.InnerException.Message}"),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public List<PredictionJob> GetAllJobs()
@@ -52,12 +53,14 @@ namespace PseudorandomForRhino.SingletonServices
         }
 
         /// <summary>
-        /// ClearJobs swaps in a new dictionary instead of clearing, so locks still held on the old
-        /// instance do not guard the new one.
+        /// Clears the one dictionary under its lock; monitors of cleared jobs then stop.
         /// </summary>
         public void ClearJobs()
         {
-            PredictionJobs = new Dictionary<string, PredictionJob>();
+            lock (PredictionJobs)
+            {
+                PredictionJobs.Clear();
+            }
 
             JobsCleared?.Invoke();
         }
@@ -87,6 +90,12 @@ namespace PseudorandomForRhino.SingletonServices
                 await APIServices.FetchPredictionJob(job.JobId, predictionJob => {
                     lock (PredictionJobs)
                     {
+                        // A job cleared from the list is not put back, and its monitor stops.
+                        if (!PredictionJobs.ContainsKey(job.JobId))
+                        {
+                            continueLoop = false;
+                            return;
+                        }
                         PredictionJobs[job.JobId] = predictionJob;
                     }
 
@@ -123,13 +132,14 @@ namespace PseudorandomForRhino.SingletonServices
                     // A fetch error stops polling and marks the stored job as failed.
                     RhinoApp.WriteLine($"Pseudorandom - Could not fetch render job: {error}");
                     continueLoop = false;
+                    PredictionJob failedJob;
                     lock (PredictionJobs)
                     {
-                        PredictionJobs[job.JobId].Status = Status.failed;
+                        if (!PredictionJobs.TryGetValue(job.JobId, out failedJob))
+                            return;
+                        failedJob.Status = Status.failed;
                     }
-                    // This read runs outside the lock, so a concurrent change to the dictionary
-                    // can race with it.
-                    JobUpdated?.Invoke(PredictionJobs[job.JobId]);
+                    JobUpdated?.Invoke(failedJob);
                 });
 
                 await Task.Delay(3000);
