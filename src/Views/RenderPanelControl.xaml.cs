@@ -39,7 +39,13 @@ namespace PseudorandomForRhino.Views
             // The singleton settings are the binding source for every two-way binding in the XAML,
             // so all panels share one set of values.
             this.DataContext = PredictionKickoffSettings.Instance;
+        }
 
+        /// <summary>
+        /// Runs each time the control is shown, since the Unloaded handler removes what this adds.
+        /// </summary>
+        private void RenderPanelControl_Loaded(object sender, RoutedEventArgs e)
+        {
             // Each handler below pushes a settings change back into its control, so edits made
             // elsewhere appear here; all of these are removed again in the Unloaded handler.
             PredictionKickoffSettings.Instance.PmtStyleChanged += OnPmtStyleChanged;
@@ -378,9 +384,6 @@ namespace PseudorandomForRhino.Views
             Rhino.RhinoDoc.SelectObjects -= OnSelectObjects;
             Rhino.RhinoDoc.DeselectObjects -= OnSelectObjects;
             Rhino.RhinoDoc.DeselectAllObjects -= OnDeselectAllObjects;
-
-            // Also detaches itself so that a later load cannot run the cleanup twice.
-            this.Unloaded -= RenderPanelControl_Unloaded;
         }
 
         private void ViewNameTextBox_TextChanged(object sender, TextChangedEventArgs e)

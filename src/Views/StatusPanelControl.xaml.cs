@@ -10,7 +10,13 @@ namespace PseudorandomForRhino.Views
         public StatusPanelControl()
         {
             InitializeComponent();
+        }
 
+        /// <summary>
+        /// Runs each time the control is shown, since the Unloaded handler removes what this adds.
+        /// </summary>
+        private void StatusPanelControl_Loaded(object sender, RoutedEventArgs e)
+        {
             UserServices.Instance.UserStateChanged += OnUserStateChanged;
             OnUserStateChanged();
         }
@@ -59,7 +65,6 @@ namespace PseudorandomForRhino.Views
         private void StatusPanelControl_Unloaded(object sender, RoutedEventArgs e)
         {
             UserServices.Instance.UserStateChanged -= OnUserStateChanged;
-            this.Unloaded -= StatusPanelControl_Unloaded;
         }
     }
 }

@@ -13,7 +13,13 @@ namespace PseudorandomForRhino.Views
         public UserTabControl()
         {
             InitializeComponent();
+        }
 
+        /// <summary>
+        /// Runs each time the control is shown, since the Unloaded handler removes what this adds.
+        /// </summary>
+        private void UserTabControl_Loaded(object sender, RoutedEventArgs e)
+        {
             UserServices.Instance.UserStateChanged += OnUserStateChanged;
             OnUserStateChanged();
         }
@@ -90,7 +96,6 @@ namespace PseudorandomForRhino.Views
         private void UserTabControl_Unloaded(object sender, RoutedEventArgs e)
         {
             UserServices.Instance.UserStateChanged -= OnUserStateChanged;
-            this.Unloaded -= UserTabControl_Unloaded;
         }
     }
 }

@@ -14,19 +14,24 @@ namespace PseudorandomForRhino.Views.Controls
     {
         public ObservableCollection<PredictionJob> ObservableJobs { get; private set; }
 
-        /// <summary>
-        /// The empty-state call runs before the CollectionChanged handler is attached, so the
-        /// message grid starts visible even though no change event fires.
-        /// </summary>
         public JobListControl()
         {
             InitializeComponent();
 
             ObservableJobs = new ObservableCollection<PredictionJob>();
 
-            OnJobsCleared();
-
             ObservableJobs.CollectionChanged += OnObservableJobsChanged;
+
+            DataContext = this;
+        }
+
+        /// <summary>
+        /// Runs each time the control is shown, since the Unloaded handler removes what this adds:
+        /// the list is emptied, with the message grid visible, and refilled from the service.
+        /// </summary>
+        private void StatusPanelControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            OnJobsCleared();
 
             PredictionJobServices.Instance.JobAdded += OnJobAdded;
             PredictionJobServices.Instance.JobUpdated += OnJobUpdated;
@@ -38,8 +43,6 @@ namespace PseudorandomForRhino.Views.Controls
             {
                 ObservableJobs.Add(job);
             }
-
-            DataContext = this;
         }
 
         private void OnObservableJobsChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -116,7 +119,6 @@ namespace PseudorandomForRhino.Views.Controls
             PredictionJobServices.Instance.JobAdded -= OnJobAdded;
             PredictionJobServices.Instance.JobUpdated -= OnJobUpdated;
             PredictionJobServices.Instance.JobsCleared -= OnJobsCleared;
-            this.Unloaded -= StatusPanelControl_Unloaded;
         }
 
         private async void CreateRenderSessionButton_Click(object sender, RoutedEventArgs e)

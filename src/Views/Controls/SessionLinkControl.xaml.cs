@@ -10,17 +10,21 @@ namespace PseudorandomForRhino.Views.Controls
     public partial class SessionLinkControl : UserControl
     {
 
-        /// <summary>
-        /// The visible state stays at the XAML default until the first SessionStateChanged event,
-        /// even if a session is already ready.
-        /// </summary>
         public SessionLinkControl()
         {
             InitializeComponent();
 
-            RenderSessionServices.Instance.SessionStateChanged += OnRenderSessionChanged;
-
             DataContext = this;
+        }
+
+        /// <summary>
+        /// Runs each time the control is shown, since the Unloaded handler removes what this adds.
+        /// </summary>
+        private void StatusPanelControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            RenderSessionServices.Instance.SessionStateChanged += OnRenderSessionChanged;
+            // Shows the session state as it is now, since the event only fires on later changes.
+            OnRenderSessionChanged();
         }
 
         /// <summary>
@@ -53,7 +57,6 @@ namespace PseudorandomForRhino.Views.Controls
         private void StatusPanelControl_Unloaded(object sender, RoutedEventArgs e)
         {
             RenderSessionServices.Instance.SessionStateChanged -= OnRenderSessionChanged;
-            this.Unloaded -= StatusPanelControl_Unloaded;
         }
 
         private async void CreateRenderSessionButton_Click(object sender, RoutedEventArgs e)
